@@ -1,0 +1,3 @@
+namespace DriverPilot;
+
+public record FirmwareDisk(string Model, string Firmware, double CapacityGB);

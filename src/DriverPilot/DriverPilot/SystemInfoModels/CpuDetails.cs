@@ -1,0 +1,3 @@
+namespace DriverPilot;
+
+public record CpuDetails(int? Cores = null, int? Threads = null, int? MaxClockMhz = null);

@@ -1,0 +1,3 @@
+namespace DriverPilot;
+
+public record GpuDetails(string? Name = null, string? PnpId = null, string? DriverVersion = null, long? VramBytes = null);

@@ -1,0 +1,20 @@
+using System.Diagnostics;
+using System.IO;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using DriverPilot.Models;
+using DriverPilot.Security;
+namespace DriverPilot;
+
+public partial class MainWindow
+{
+ static TextBlock Text(string text,double size=14)=>new(){Text=text,FontSize=size,TextWrapping=TextWrapping.Wrap,Margin=new(0,0,0,12)};
+ static Button Action(string label,RoutedEventHandler handler)
+   {var button=new Button{Content=label,Margin=new(0,0,10,10),HorizontalAlignment=HorizontalAlignment.Left};button.Click+=handler;return button;}
+ Border Card(StackPanel content)=>new(){Style=(Style)FindResource("Card"),Child=content,Margin=new(0,0,0,16)};
+ static void Open(string path){Process.Start(new ProcessStartInfo(path){UseShellExecute=true});}
+ async void RestartApp(object sender,RoutedEventArgs e){if(!SendButton.IsEnabled){StatusLine.Text="Bitte die laufende KI-Antwort abwarten.";return;}Store.Save("chat.json",transcript);Process.Start(new ProcessStartInfo(Environment.ProcessPath!){UseShellExecute=false,CreateNoWindow=true,ArgumentList={"--wait-for",Environment.ProcessId.ToString()}});await Task.Yield();exit=true;Close();}
+ async void InstallAppUpdate(object sender,RoutedEventArgs e){if(!SendButton.IsEnabled){StatusLine.Text="Bitte die laufende KI-Antwort abwarten.";return;}var dialog=new Microsoft.Win32.OpenFolderDialog{Title="Entpacktes DriverPilot-Release auswählen"};if(dialog.ShowDialog(this)!=true)return;try{var source=dialog.FolderName;PackageTrust.AssertInstalledUpdater(AppContext.BaseDirectory);var manifest=PackageVerifier.Verify(source,true);if(MessageBox.Show(this,$"DriverPilot {manifest.Version} installieren?\n\nQuelle: {source}\nDas gesamte Paket wurde gegen das signierte Manifest und den fest hinterlegten Herausgeberschlüssel geprüft. Die erhöhte Einrichtung prüft exakt dieses genehmigte Paket erneut.\n\nDriverPilot wird beendet und nach erfolgreichem Update neu geöffnet. Windows bleibt eingeschaltet.","App aktualisieren",MessageBoxButton.OKCancel)!=MessageBoxResult.OK)return;var setup=Path.Combine(AppContext.BaseDirectory,"Setup.ps1");var elevated=new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"WindowsPowerShell","v1.0","powershell.exe")){UseShellExecute=true,Verb="runas",WindowStyle=ProcessWindowStyle.Hidden,WorkingDirectory=Environment.GetFolderPath(Environment.SpecialFolder.System)};foreach(var x in new[]{"-NoProfile","-ExecutionPolicy","Bypass","-File",setup,"-PackagePath",source,"-ApprovedManifestHash",manifest.ManifestHash,"-WaitForPid",Environment.ProcessId.ToString()})elevated.ArgumentList.Add(x);using var process=Process.Start(elevated)??throw new Exception("Update konnte nicht gestartet werden.");Store.Save("chat.json",transcript);
+   var destination=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"DriverPilot","DriverPilot.exe");var supervisor="$ErrorActionPreference='Stop'; try { Wait-Process -Id "+process.Id+" -Timeout 180 -ErrorAction SilentlyContinue; if(Get-Process -Id "+process.Id+" -ErrorAction SilentlyContinue){throw 'Update noch nicht abgeschlossen.'}; $actual=[Diagnostics.FileVersionInfo]::GetVersionInfo('"+Path.ChangeExtension(destination,"dll").Replace("'","''")+"').FileVersion; if([version]$actual -ne [version]'"+manifest.Version+".0'){throw 'Das Update wurde nicht abgeschlossen. Die bisherige App kann erneut geöffnet werden.'}; Start-Process -FilePath '"+destination.Replace("'","''")+"' } catch { Add-Type -AssemblyName System.Windows.Forms; [void][System.Windows.Forms.MessageBox]::Show($_.Exception.Message,'DriverPilot-Update') }";Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"WindowsPowerShell","v1.0","powershell.exe")){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=Environment.GetFolderPath(Environment.SpecialFolder.System),ArgumentList={"-NoProfile","-EncodedCommand",Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(supervisor))}});await Task.Yield();exit=true;Close();}catch(Exception x){StatusLine.Text="App-Update: "+x.Message;}}
+}
