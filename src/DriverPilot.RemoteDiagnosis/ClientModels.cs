@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using DriverPilot.Core;
 
 namespace DriverPilot.RemoteDiagnosis;
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using DriverPilot.Models;
 using DriverPilot.Security;
 namespace DriverPilot;
 

@@ -4,7 +4,6 @@ using System.Text.Json;
 using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Controls;
-using DriverPilot.Models;
 using WinForms=System.Windows.Forms;
 namespace DriverPilot;
 public partial class MainWindow{

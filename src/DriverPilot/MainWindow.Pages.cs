@@ -1,8 +1,7 @@
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using DriverPilot.Models;
-using DevicesFinding=DriverPilot.Models.Finding;
+using DevicesFinding=DriverPilot.Finding;
 using WinForms=System.Windows.Forms;
 namespace DriverPilot;
 public partial class MainWindow
