@@ -37,7 +37,7 @@ public static partial class SystemReportTests
             .FirstOrDefault(c => c.GetParameters().Length == 6);
         Check(ctor is not null, "session accepts optional bound manufacturer summary");
         string? saved = null; Uri? opened = null;
-        var session = (SystemReportSession)ctor!.Invoke([scan, now, new Func<DateTimeOffset>(() => now), new Func<Uri, bool>(uri => { opened = uri; return true; }), new Func<string, bool?>(path => { saved = File.ReadAllText(path); return true; }), (object)summary]);
+        var session = (SystemReportSession)ctor!.Invoke([scan, now, new Func<DateTimeOffset>(() => now), new Func<Uri, bool>(uri => { opened = uri; return true; }), new Func<string, bool?>(text => { saved = text; return true; }), (object)summary]);
         Check(session.Report.Text.Contains(summaryText), "summary included in immutable preview");
         session.Export(); session.Consent = true;
         Check(session.OpenDraft(), "manufacturer summary fits successful draft fixture");

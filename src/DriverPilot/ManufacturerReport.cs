@@ -79,6 +79,8 @@ public sealed class ReportScanContext
         checkedAt = now;
         return true;
     }
+    public async Task<bool> AcceptManufacturers(long generation, Snapshot snapshot, Task<ManufacturerReport> report, DateTimeOffset now)
+        => AcceptManufacturers(generation, snapshot, await report, now);
     public bool PublishManufacturers(long generation, Snapshot snapshot, ManufacturerReport report, DateTimeOffset now, Action<ManufacturerReport> persist, Action<ManufacturerReport> render)
     {
         if (!AcceptManufacturers(generation, snapshot, report, now)) return false;

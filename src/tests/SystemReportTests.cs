@@ -18,7 +18,7 @@ public static partial class SystemReportTests
         Check(((dynamic)b).Export() && saved == (string)((dynamic)b).Report.Text, "export equals immutable preview");
         ((dynamic)b).Consent = true;
         Check(((dynamic)b).OpenDraft() && calls == 1, "explicit consent opens draft");
-        Check(opened!.GetLeftPart(UriPartial.Path) == "https://github.com/example-owner/DriverPilot/issues/new",
+        Check(opened!.GetLeftPart(UriPartial.Path) == SystemReportSession.IssueEndpoint,
             "fixed repo only");
         Check(Uri.UnescapeDataString(opened.Query.Split("&body=", StringSplitOptions.None)[1]) == saved,
             "issue body equals preview/export");
@@ -49,7 +49,7 @@ public static partial class SystemReportTests
             var s = new SystemReportSession(Fixture(), scanned, () => scanned,
                 _ => outcome == "throw" ? throw new IOException("private browser path") : false,
                 _ => outcome == "throw" ? throw new IOException("private file path")
-                    : outcome == "cancel" ? null : false);
+                    : outcome == "cancel" ? (bool?)null : false);
             s.Consent = true;
             Check(!s.OpenDraft() && !s.Status.Contains("private") && !s.Consent, "browser false/exception safe error");
             Check(!s.Export() && !s.Status.Contains("private"), "export cancellation/false/exception safe error");
