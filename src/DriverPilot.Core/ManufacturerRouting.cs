@@ -2,6 +2,12 @@ using System.Text.RegularExpressions;
 
 namespace DriverPilot;
 
+public interface IManufacturerModule
+{
+    string Vendor { get; }
+    ManufacturerRoute Detect(HardwareProfile profile, bool systemIdentity);
+}
+
 public record ManufacturerRoute(string Vendor, string Model, string SourceUrl, string BiosGuideUrl, bool ExactModelVerified, bool IsOem, string Reason);
 
 public static class ManufacturerRouting
