@@ -19,8 +19,8 @@ public sealed record ResultStep(
     string RiskClass,
     string RequiredPrivileges,
     string ExpectedOutcome,
-    string Rollback,
-    string AbortCondition);
+    string? Rollback = null,
+    string? AbortCondition = null);
 
 public sealed record ResultSource(string Title, string Url);
 

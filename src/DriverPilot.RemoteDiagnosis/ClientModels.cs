@@ -15,6 +15,8 @@ public sealed record Capabilities(
     PrivacyNotice PrivacyNotice,
     bool ExternalAiOffered);
 
+public sealed record PrivacyNotice(string Version, string Text);
+
 public sealed record PairingResponse(string ClientId, string AccessToken, string ExpiresAt);
 
 public sealed record CaseAccepted(

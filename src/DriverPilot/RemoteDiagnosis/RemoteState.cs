@@ -3,6 +3,12 @@ using System.Text;
 
 namespace DriverPilot.RemoteDiagnosis;
 
+public sealed record RemoteState(RemoteAccess? Access, RemoteCaseRef? Case);
+
+public sealed record RemoteAccess(string Origin, string ClientId, string ProtectedToken, string ExpiresAt);
+
+public sealed record RemoteCaseRef(string CaseId, string ScanId, string ReportSha256, string ScannedAt, string ExpiresAt);
+
 public interface ISecretProtector {
     string Protect(string secret);
     string? Unprotect(string protectedValue);
