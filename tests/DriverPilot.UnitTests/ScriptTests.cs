@@ -41,4 +41,16 @@ public class ScriptTests
             """);
         Assert.True(exit == 0 && output.Trim().Length == 0, output);
     }
+
+    [Fact]
+    public void PolicyChecksPassAsTheAppComposesThem()
+    {
+        string Script(string name) => File.ReadAllText(Path.Combine(Root, "src", "Scripts", name + ".ps1"));
+        var (exit, output) = Pwsh("""
+            [Console]::InputEncoding=[System.Text.UTF8Encoding]::new($false); [Console]::OutputEncoding=[System.Text.Encoding]::UTF8; $ErrorActionPreference='Stop';
+            . ([scriptblock]::Create([Console]::In.ReadToEnd()))
+            """, Script("Controls") + "\n" + Script("Policy") + "\n" + Script("PolicyTests"));
+        Assert.True(exit == 0, output);
+        Assert.StartsWith("PASS: Autopilot-Regeln", output.Trim());
+    }
 }
