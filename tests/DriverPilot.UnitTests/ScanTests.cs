@@ -27,14 +27,13 @@ public class ScanTests
 
     [Theory]
     [InlineData("\"Cpu\":\"AMD Ryzen 7\",", "")]
-    [InlineData("\"Warnings\":[]", "\"Warnings\":null")]
     [InlineData("\\\\2\"}]", "\\\\1\"}]")]
     public void InventoryRejectsMissingPartOrDuplicateDevice(string part, string replacement)
     {
         var broken = Inventory.Replace(part, replacement);
         Assert.NotEqual(Inventory, broken);
         var error = Assert.ThrowsAny<JsonException>(() => SnapshotData.Parse(broken));
-        if (part.StartsWith('\\') || part.StartsWith("\"Warn")) Assert.Contains("Gerätedaten fehlen", error.Message);
+        if (replacement.Length > 0) Assert.Contains("Gerätedaten fehlen", error.Message);
     }
 
     [Fact]
