@@ -1,5 +1,5 @@
 # DriverPilot setup (runs elevated, Windows PowerShell 5.1, from the program folder).
-#   Setup.ps1                 install this folder into %ProgramFiles%\DriverPilot and register the maintenance task
+#   Setup.ps1                 install this folder into %ProgramFiles%\DriverPilot, register the maintenance task and the autostart
 #   Setup.ps1 -Disable        disable the maintenance task
 #   Setup.ps1 -PackagePath P -ApprovedManifestHash H -WaitForPid N
 #                             update: wait for the app to exit, re-check exactly the approved signed package, copy its files
@@ -83,4 +83,5 @@ $principal = New-ScheduledTaskPrincipal -UserId $user -LogonType Interactive -Ru
 $settings = New-ScheduledTaskSettingsSet -StartWhenAvailable -MultipleInstances IgnoreNew -ExecutionTimeLimit (New-TimeSpan -Hours 3)
 Register-ScheduledTask -TaskName $taskName -Action $action -Trigger $trigger -Principal $principal -Settings $settings -Force | Out-Null
 Enable-ScheduledTask -TaskName $taskName | Out-Null
+Set-ItemProperty -Path 'HKCU:\Software\Microsoft\Windows\CurrentVersion\Run' -Name 'DriverPilot' -Value ('"' + (Join-Path $target 'DriverPilot.exe') + '" --tray')
 exit 0
