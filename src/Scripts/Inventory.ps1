@@ -80,7 +80,7 @@ function AddEventGroups($events, $log, $severity) {
 }
 
 try {
-    $events = @(Events @{ LogName = 'System'; StartTime = $since; Id = @(41, 6008, 1001, 4101, 7, 51, 129, 153, 157) })
+    $events = @(Events @{ LogName = 'System'; StartTime = $since; Id = @(41, 6008, 1001, 4101, 7, 51, 129, 153, 157); Level = @(1, 2, 3) })
     $events += @(Events @{ LogName = 'System'; StartTime = $since; ProviderName = 'Microsoft-Windows-WHEA-Logger' })
     AddEventGroups $events 'System' 'Warnung'
     $collection.SystemEvents = 'ok'
