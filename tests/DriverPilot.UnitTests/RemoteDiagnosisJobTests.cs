@@ -24,12 +24,14 @@ public class RemoteDiagnosisJobTests
         public string? Unprotect(string value) => Encoding.UTF8.GetString(Convert.FromBase64String(value).Reverse().ToArray());
     }
 
-    /// <summary>Fails the next request at the transport, then passes requests on.</summary>
+    /// <summary>Fails the next request at the transport or answers it with a fixed response, then passes requests on.</summary>
     sealed class Flaky(HttpMessageHandler inner) : DelegatingHandler(inner)
     {
         public bool FailNext;
+        public HttpResponseMessage? AnswerNext;
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
         {
+            if (AnswerNext is { } answer) { AnswerNext = null; return Task.FromResult(answer); }
             if (!FailNext) return base.SendAsync(request, cancel);
             FailNext = false;
             throw new HttpRequestException("offline");
@@ -161,6 +163,10 @@ public class RemoteDiagnosisJobTests
         transport.FailNext = true;
         Assert.False(await session.SendReviewedAsync());
         Assert.True(session.HasPendingUpload && session.CanSend);
+        Assert.Equal(reviewed, session.Preview);
+        transport.AnswerNext = new HttpResponseMessage(HttpStatusCode.ServiceUnavailable) { Content = new StringContent("<html>503 Service Unavailable</html>", Encoding.UTF8, "text/html") };
+        Assert.False(await session.SendReviewedAsync());
+        Assert.True(session.CanSend);
         Assert.Equal(reviewed, session.Preview);
         Assert.True(await session.SendReviewedAsync());
         Assert.Equal(reviewed, Encoding.UTF8.GetString(server.StoredReport(session.CaseRef!.CaseId)));

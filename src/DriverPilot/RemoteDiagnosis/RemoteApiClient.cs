@@ -75,7 +75,9 @@ public sealed class RemoteApiClient
             byte[] bytes = await ReadCappedAsync(response.Content, cancel);
             if (status >= 400)
             {
-                ErrorBody error = ContractResponse.Parse<ErrorBody>(bytes, e => ContractResponse.Validate(e, rules.ErrorCodes));
+                ErrorBody error;
+                try { error = ContractResponse.Parse<ErrorBody>(bytes, e => ContractResponse.Validate(e, rules.ErrorCodes)); }
+                catch (RemoteApiException) { throw new RemoteApiException(RemoteApiException.InvalidResponse, status); }
                 int? retryAfter = error.RetryAfterSeconds ?? (int?)response.Headers.RetryAfter?.Delta?.TotalSeconds;
                 throw new RemoteApiException(error.Error.Code, status, retryAfter, error.Error.Message);
             }
