@@ -224,7 +224,7 @@ public sealed class RemoteDiagnosisWindow : Window
         };
         send.Click += async (_, _) =>
         {
-            if (working || consent.IsChecked != true || !session.CanSend) return;
+            if (working || (consent.IsChecked != true && !session.HasPendingUpload) || !session.CanSend) return;
             using var cancel = new CancellationTokenSource();
             uploadCancellation = cancel;
             try { await Work(() => session.SendReviewedAsync(cancel.Token), "Diagnosebericht wird hochgeladen …"); }
