@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using DevicesFinding=DriverPilot.Finding;
 using WinForms=System.Windows.Forms;
 namespace DriverPilot;
 public partial class MainWindow
@@ -56,7 +55,7 @@ public partial class MainWindow
   HealthDetail.Text=$"{visible.Count(f=>f.Severity=="Info")} zusätzliche Hinweise · "+(snapshot.Warnings.Count>0?"Prüfung teilweise eingeschränkt. Details unten.":"Windows-Gerätestatus und ausgewählte Ereignisse geprüft. Keine Aussage über vollständige Systemstabilität.");
   HardwareSummary.Text=snapshot.Cpu+"\n"+string.Join(" · ",snapshot.Devices.Where(d=>d.Class.Equals("Display",StringComparison.OrdinalIgnoreCase)).Select(d=>d.Name))+"\n"+snapshot.Board+" · "+snapshot.RamGB+" GB RAM\n"+snapshot.Windows;FilterDevices();FindingsList.ItemsSource=visible;}
  void FilterChanged(object sender,TextChangedEventArgs e)=>FilterDevices();void FilterDevices(){if(snapshot is null||DeviceGrid is null)return;string term=DeviceFilter.Text.Trim();DeviceGrid.ItemsSource=snapshot.Devices.Where(d=>term.Length==0||$"{d.Name} {d.Provider} {d.Version} {d.Class}".Contains(term,StringComparison.OrdinalIgnoreCase)).ToList();}
- void IgnoreClick(object sender,RoutedEventArgs e){if(FindingsList.SelectedItem is DevicesFinding f){preferences.Ignored.Add(f.Key);Store.Save("preferences.json",preferences);Store.Log("Als bekannt markiert",f.Title);RenderSnapshot();}}
+ void IgnoreClick(object sender,RoutedEventArgs e){if(FindingsList.SelectedItem is Finding f){preferences.Ignored.Add(f.Key);Store.Save("preferences.json",preferences);Store.Log("Als bekannt markiert",f.Title);RenderSnapshot();}}
  void ResetIgnoredClick(object sender,RoutedEventArgs e){preferences.Ignored.Clear();Store.Save("preferences.json",preferences);RenderSnapshot();}
  async void UpdatesClick(object sender,RoutedEventArgs e)=>await SearchUpdates();async Task SearchUpdates(){if(updateBusy)return;updateBusy=true;UpdateButton.IsEnabled=false;UpdateStatus.Text="Windows Update sucht passende Treiberpakete …";
   try{var raw=await PowerShell.Run("Updates",600);var rows=JsonSerializer.Deserialize<List<UpdateRow>>(raw,Store.Json)??new();UpdateGrid.ItemsSource=rows;lastUpdates=DateTime.Now;UpdateStatus.Text=$"{rows.Count} Pakete angeboten · geprüft um {lastUpdates:HH:mm}. Noch keine Installation.";Store.Save("updates.json",rows);Store.Log("Updatesuche",$"{rows.Count} Treiberpakete von Windows Update angeboten.");}

@@ -76,13 +76,13 @@ public static class RemoteDiagnosisTests
             "Synthetischer Testfall: Bild friert nach 20 Minuten ein.";
 
         using var document = System.Text.Json.JsonDocument.Parse(preview.Text);
-        var root_ = document.RootElement;
-        Check(root_.GetProperty("schema_version").GetString() == "1.1"
+        var report = document.RootElement;
+        Check(report.GetProperty("schema_version").GetString() == "1.1"
             && preview.Text.Contains("Synthetischer Testfall")
-            && root_.GetProperty("consent").ValueKind == System.Text.Json.JsonValueKind.Null
+            && report.GetProperty("consent").ValueKind == System.Text.Json.JsonValueKind.Null
             && !session.HasFinalPreview,
             "draft shows the real projection of this PC with explicit null consent, never approved for sending");
-        var details = root_.GetProperty("hardware_details");
+        var details = report.GetProperty("hardware_details");
         Check(snapshot.Details == null
             ? details.ValueKind == System.Text.Json.JsonValueKind.Null
             : details.ValueKind == System.Text.Json.JsonValueKind.Object

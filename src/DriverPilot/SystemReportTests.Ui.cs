@@ -56,7 +56,7 @@ public static partial class SystemReportTests
                     var origin = element.TransformToAncestor(window).Transform(new Point());
                     Check(element.ActualHeight > 0 && origin.X >= 0 && origin.Y >= 0 && origin.X + element.ActualWidth <= window.ActualWidth && origin.Y + element.ActualHeight <= window.ActualHeight, "visible control at " + width + ": " + name);
                 }
-                Check(((FrameworkElement)Find<TextBox>("ReportPreview")).ActualHeight >= 110, "usable preview at minimum geometry");
+                Check(Find<TextBox>("ReportPreview").ActualHeight >= 110, "usable preview at minimum geometry");
                 var bitmap = new RenderTargetBitmap((int)window.ActualWidth, (int)window.ActualHeight, 96, 96, PixelFormats.Pbgra32); bitmap.Render(window);
                 var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bitmap));
                 using var stream = File.Create(Path.Combine(outputDirectory, file)); encoder.Save(stream);

@@ -18,8 +18,8 @@ public static class ContractResponse
     static readonly Regex Token = new(@"\A[A-Za-z0-9_-]{43,128}\z", RegexOptions.CultureInvariant);
     static readonly Regex Pointer = new(@"\A(/[a-z0-9_]+)+\z", RegexOptions.CultureInvariant);
     static readonly Regex SourceUrl = new(@"\Ahttps://[a-z0-9]([a-z0-9.-]*[a-z0-9])?(/[!-~]*)?\z", RegexOptions.CultureInvariant);
-    internal static bool up(string value, int max) => ContractFormat.IsFreeText(value, max, 1);
-    internal static bool uq(string? value, int max) => value is null || up(value, max);                  // omittable
+    internal static bool RequiredText(string value, int max) => ContractFormat.IsFreeText(value, max, 1);
+    internal static bool OptionalText(string? value, int max) => value is null || RequiredText(value, max);
 
     public static T Parse<T>(ReadOnlySpan<byte> json, Action<T> validate)
     {
@@ -69,16 +69,16 @@ public static class ContractResponse
         Require(Revision(r.Revision) && ContractFormat.IsTimestamp(r.ReleasedAt) && r.Origin is "human" or "ai_assisted_human_reviewed");
         // C# regular-expression completion accepts a trailing line feed with $;
         // \A...\z is the exact boundary needed here and in comparable validators.
-        Require(up(r.Summary, 2000));
-        Require(All(r.Facts, 50, f => ContractFormat.IsLocalId(f.Id) && up(f.Text, 1000) && All(f.References, 10, Reference, 1)));
-        Require(All(r.Hypotheses, 10, h => up(h.Text, 1000) && !h.Proven && All(h.FactRefs, 10, ContractFormat.IsLocalId)
+        Require(RequiredText(r.Summary, 2000));
+        Require(All(r.Facts, 50, f => ContractFormat.IsLocalId(f.Id) && RequiredText(f.Text, 1000) && All(f.References, 10, Reference, 1)));
+        Require(All(r.Hypotheses, 10, h => RequiredText(h.Text, 1000) && !h.Proven && All(h.FactRefs, 10, ContractFormat.IsLocalId)
             && h.FactRefs.Distinct().Count() == h.FactRefs.Count));
-        Require(All(r.NextSteps, 20, s => up(s.Title, 200) && up(s.Rationale, 1000) && up(s.Instructions, 4000)
+        Require(All(r.NextSteps, 20, s => RequiredText(s.Title, 200) && RequiredText(s.Rationale, 1000) && RequiredText(s.Instructions, 4000)
             && s.RiskClass is "read_only" or "reversible_change" or "expert_only"
-            && s.RequiredPrivileges is "none" or "standard_user" or "administrator" && up(s.ExpectedOutcome, 1000)
-            && uq(s.Rollback, 1000) && uq(s.AbortCondition, 1000)));
-        Require(All(r.OpenQuestions, 10, q => up(q, 1000)) && All(r.Warnings, 20, w => up(w, 1000)));
-        Require(All(r.Sources, 10, s => up(s.Title, 200) && s.Url.Length <= 500 && SourceUrl.IsMatch(s.Url)));
+            && s.RequiredPrivileges is "none" or "standard_user" or "administrator" && RequiredText(s.ExpectedOutcome, 1000)
+            && OptionalText(s.Rollback, 1000) && OptionalText(s.AbortCondition, 1000)));
+        Require(All(r.OpenQuestions, 10, q => RequiredText(q, 1000)) && All(r.Warnings, 20, w => RequiredText(w, 1000)));
+        Require(All(r.Sources, 10, s => RequiredText(s.Title, 200) && s.Url.Length <= 500 && SourceUrl.IsMatch(s.Url)));
     }
     static bool Reference(ResultReference reference) => reference.Kind switch {
         "finding" or "device" => ContractFormat.IsLocalId(reference.Id) && reference.Pointer is null,
