@@ -121,7 +121,7 @@ public sealed class SystemReportSession
 
     public static bool IsFresh(Snapshot? data,DateTimeOffset? scannedAt,DateTimeOffset now)
     {
-        var d=data?.Devices; return d is {Count:>0 and <=1024} && !string.IsNullOrWhiteSpace(data!.Windows) && scannedAt is {} then && now>=then && now-then<=TimeSpan.FromMinutes(15);
+        var d=data?.Devices; return d is {Count:>0 and <=SystemReport.MaxDevices} && !string.IsNullOrWhiteSpace(data!.Windows) && scannedAt is {} then && now>=then && now-then<=TimeSpan.FromMinutes(15);
     }
     public void UpdateNotes(string problem,string reproduction,string expected,string actual)
     {
@@ -150,7 +150,7 @@ public sealed class SystemReportSession
         if(!Ready()) return false;
         if(!Consent) { Status="Bitte zuerst die Vorschau prüfen und der Browser-Übergabe zustimmen."; return false; }
         Consent=false;
-        var uri="https://github.com/Lanrilia/DriverPilot/issues/new?title=DriverPilot%20Systembericht&body="+Uri.EscapeDataString(Report!.Text);
+        var uri=IssueEndpoint+"?title=DriverPilot%20Systembericht&body="+Uri.EscapeDataString(Report!.Text);
         if(uri.Length>MaxUrlLength) { Status="Entwurfs-URL zu lang. Nichts wurde übertragen oder abgeschnitten. Bericht lokal speichern und bei Bedarf manuell anhängen."; return false; }
         try { if(!open(new Uri(uri))) { Status="Browser konnte nicht geöffnet werden. Offline: Bericht lokal speichern."; return false; } Status="Entwurf an Browser übergeben, kein Issue erstellt. GitHub-Anmeldung und Repository-Zugriff sind erforderlich; Veröffentlichung nur durch dich."; return true; }
         catch { Status="Browser-Übergabe fehlgeschlagen. Offline: Bericht lokal speichern."; return false; }

@@ -161,7 +161,7 @@ public sealed class RemoteDiagnosisSession
         Capabilities? loaded = null;
         if (!await Run(async () => loaded = await Api().GetCapabilitiesAsync()))
         { Invalidate(); Capabilities = null; return false; }
-        if (!loaded!.ReportSchemaVersions.Contains("1.1"))
+        if (!loaded!.ReportSchemaVersions.Contains(RemoteReportBuilder.SchemaVersion))
         { Capabilities = null; Invalidate(); Status = "Der Server erwartet ein anderes Berichtsformat. Bitte DriverPilot aktualisieren."; return false; }
         /* Hinweis-/Zustimmungsidentität ist erst durch die Serverantwort begründet; vorherige Zustimmung ungültig. */
         if (Capabilities is not null && JsonSerializer.Serialize(Capabilities) != JsonSerializer.Serialize(loaded))
@@ -249,7 +249,7 @@ public sealed class RemoteDiagnosisSession
         bool ok = await Run(async () =>
         {
             CaseAccepted accepted = await Api().CreateCaseAsync(token!, upload.Key, upload.Bytes, cancel);
-            if (accepted.ReportSha256 != upload.Reference.ReportSha256) throw new RemoteApiException("local_invalid_response", 0);
+            if (accepted.ReportSha256 != upload.Reference.ReportSha256) throw new RemoteApiException(RemoteApiException.InvalidResponse, 0);
             Save(state with { Case = upload.Reference with { CaseId = accepted.CaseId, ExpiresAt = accepted.ExpiresAt } });
             pendingUpload = null;
             pendingFeedback = null;
@@ -282,7 +282,7 @@ public sealed class RemoteDiagnosisSession
                 view.ReportSha256 != reference.ReportSha256 ||
                 (view.Result is not null && (view.Result.CaseId != reference.CaseId ||
                  view.Result.ScanId != reference.ScanId || view.Result.ReportSha256 != reference.ReportSha256)))
-                throw new RemoteApiException("local_invalid_response", 0);
+                throw new RemoteApiException(RemoteApiException.InvalidResponse, 0);
             Case = view;
             etag = newEtag;
             Status = CaseStatusText(view);

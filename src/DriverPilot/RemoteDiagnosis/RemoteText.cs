@@ -9,13 +9,13 @@ public static class RemoteText
 {
     public static string Error(RemoteApiException ex) => ex.Code switch
     {
-        "local_network" =>
+        RemoteApiException.Network =>
             "Server nicht erreichbar. Internetverbindung prüfen und später erneut versuchen. " +
             "Der Bericht kann auch lokal gespeichert werden.",
-        "local_redirect" =>
+        RemoteApiException.Redirect =>
             "Der Server hat eine Weiterleitung geantwortet. Aus Sicherheitsgründen wird ihr nicht gefolgt. " +
             "Bitte Serveradresse prüfen.",
-        "local_invalid_response" =>
+        RemoteApiException.InvalidResponse =>
             "Der Server hat eine unerwartete Antwort gesendet. Sie wird nicht angezeigt. Bitte Tobias informieren.",
         "token_invalid" =>
             "Der Zugang ist ungültig oder abgelaufen. Bitte Tobias um eine neue Einladung bitten.",
