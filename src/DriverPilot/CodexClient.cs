@@ -33,6 +33,7 @@ public sealed class CodexClient : IDisposable
         try
         {
             if (process is { HasExited: false }) return;
+            process?.Dispose();
             thread = null;
             var codexHome = Path.Combine(Store.Root, "Codex"); Directory.CreateDirectory(codexHome);
             var psi = CreatePipeStartInfo(FindExecutable());
@@ -44,8 +45,12 @@ public sealed class CodexClient : IDisposable
             process = Process.Start(psi) ?? throw new Exception("Codex konnte nicht starten.");
             _ = ReadLoop(process);
             _ = DrainErrors(process);
-            await Request("initialize", new { clientInfo = new { name = "driverpilot", title = "DriverPilot", version = "0.3.0" }, capabilities = new { experimentalApi = true } });
-            await Write(new { method = "initialized" });
+            try
+            {
+                await Request("initialize", new { clientInfo = new { name = "driverpilot", title = "DriverPilot", version = "0.3.0" }, capabilities = new { experimentalApi = true } });
+                await Write(new { method = "initialized" });
+            }
+            catch { Dispose(); throw; }
         }
         finally { starting.Release(); }
     }
@@ -141,9 +146,9 @@ public sealed class CodexClient : IDisposable
     {
         lock (Store.Json)
         {
-            var actions = Store.Read<List<AiAction>>("ai-actions.json") ?? new();
-            actions.Insert(0, new(DateTime.Now, tool, status, result.Length > 20000 ? result[..20000] + "\n[gekürzt]" : result));
-            Store.Save("ai-actions.json", actions.Take(100).ToList());
+            var actions = Store.Read<List<AiAction>>("ai-actions.json") ?? (File.Exists(Path.Combine(Store.Root, "ai-actions.json")) ? null : new());
+            actions?.Insert(0, new(DateTime.Now, tool, status, result.Length > 20000 ? result[..20000] + "\n[gekürzt]" : result));
+            if (actions is not null) Store.Save("ai-actions.json", actions.Take(100).ToList());
         }
         Store.Log("KI · " + status, tool);
     }

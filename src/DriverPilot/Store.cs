@@ -21,7 +21,9 @@ public static class Store
     public static void Save<T>(string name,T data){lock(Json){var path=Path.Combine(Root,name);File.WriteAllText(path+".tmp",JsonSerializer.Serialize(data,Json));File.Move(path+".tmp",path,true);}}
     public static void Log(string action,string detail){
         lock(Json){
-            var items=Read<List<HistoryRow>>("history.json")??new();
+            var items=Read<List<HistoryRow>>("history.json");
+            if(items==null&&File.Exists(Path.Combine(Root,"history.json")))return;
+            items??=new();
             items.Insert(0,new HistoryRow(DateTime.Now.ToString("dd.MM.yyyy HH:mm"),action,detail));
             Save("history.json",items.Take(500).ToList());
         }
@@ -72,7 +74,7 @@ public sealed class LifecycleGate:IDisposable
         }
         catch (AbandonedMutexException)
         {
-            value.ReleaseMutex();
+            return new LifecycleGate(value);
         }
         catch
         {

@@ -3,6 +3,9 @@ using Xunit;
 
 namespace DriverPilot.UnitTests;
 
+/// <summary>Runs alone: the Codex start test points PATH at a stand-in codex.exe.</summary>
+[CollectionDefinition(nameof(CodexReplyTests), DisableParallelization = true)]
+[Collection(nameof(CodexReplyTests))]
 public class CodexReplyTests
 {
     static bool Apply(AgentReply reply, string method, string json)
@@ -24,5 +27,26 @@ public class CodexReplyTests
         Assert.Equal("Vollständig.\n\nZweite.", reply.Text);
         reply.Clear();
         Assert.Equal("", reply.Text);
+    }
+
+    [Fact]
+    public async Task FailedInitializeIsRetriedOnTheNextStart()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var codex = Path.Combine(dir, "codex.exe");
+        File.WriteAllText(codex, """
+            #!/bin/sh
+            while read -r line; do id=${line#*\"id\":}; echo "{\"id\":${id%%,*},\"error\":{\"message\":\"nicht bereit\"}}"; done
+            """);
+        File.SetUnixFileMode(codex, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", dir + ";" + path);
+        using var client = new CodexClient();
+        try
+        {
+            Assert.Equal("nicht bereit", (await Assert.ThrowsAsync<Exception>(client.Start)).Message);
+            await Assert.ThrowsAnyAsync<Exception>(client.Start);
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); Directory.Delete(dir, true); }
     }
 }

@@ -48,4 +48,30 @@ public class ScanTests
         Assert.False(Rules.ShouldNotify(F("told"), preferences));
         Assert.True(Rules.ShouldNotify(F("new"), preferences));
     }
+
+    [Fact]
+    public void UnreadableHistoryIsNotOverwrittenByTheNextEntry()
+    {
+        var path = Path.Combine(Store.Root, "history.json");
+        var kept = File.Exists(path) ? File.ReadAllText(path) : null;
+        try
+        {
+            File.WriteAllText(path, "[{\"Time\":");
+            Store.Log("Test", "Eintrag");
+            Assert.Equal("[{\"Time\":", File.ReadAllText(path));
+        }
+        finally { if (kept is null) File.Delete(path); else File.WriteAllText(path, kept); }
+    }
+
+    [Fact]
+    public void StartGateIsTakenOverFromAnInstanceThatEndedWithoutReleasingIt()
+    {
+        var name = "DriverPilot.Test." + Guid.NewGuid().ToString("N");
+        Mutex? held = null;
+        var holder = new Thread(() => { held = new Mutex(false, name); held.WaitOne(0); });
+        holder.Start();
+        holder.Join();
+        using (var gate = LifecycleGate.TryEnter(name)) Assert.NotNull(gate);
+        held!.Dispose();
+    }
 }
